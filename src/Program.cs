@@ -19,9 +19,7 @@ namespace AxingDesktopCompanion {
         private int activeFrame=0; private int idleLoops=0; private string activeState="idle"; private bool autoPlay=true; private bool moveRight=true;
         public CompanionWindow(){
             Title="阿星桌面伙伴"; Width=320; Height=410; WindowStyle=WindowStyle.None; AllowsTransparency=true; Background=Brushes.Transparent; ResizeMode=ResizeMode.NoResize; ShowInTaskbar=false; Topmost=true;
-            // Default placement is 44 units in from the work area's bottom-right corner, clamped
-            // to 0.
-            Left=Math.Max(0,SystemParameters.WorkArea.Right-Width-44); Top=Math.Max(0,SystemParameters.WorkArea.Bottom-Height-44);
+            MoveToDefaultPosition();
             sprite.Stretch=Stretch.Uniform; RenderOptions.SetBitmapScalingMode(sprite,BitmapScalingMode.HighQuality); sprite.Width=256; sprite.Height=320; sprite.HorizontalAlignment=HorizontalAlignment.Center; sprite.VerticalAlignment=VerticalAlignment.Top; sprite.Margin=new Thickness(0,70,0,0);
             sprite.MouseLeftButtonDown += BeginDrag; Content=sprite;
             AddState("idle","插兜斜视","01_idle",260); AddState("pointing","伸手指人","02_pointing",250); AddState("knife","飞刀误伤","03_knife",260); AddState("snake","毒蛇咬嘴","04_snake",270);
@@ -86,10 +84,9 @@ namespace AxingDesktopCompanion {
             return menu;
         }
         /// <summary>
-        /// Only a non-idle pose resets idleLoops. Re-selecting idle from the menu keeps the count
-        /// it already had. The fromAuto flag is accepted but never read.
+        /// The fromAuto flag is accepted but never read.
         /// </summary>
-        private void SwitchState(string key,bool fromAuto){activeState=key;activeFrame=0;if(key!="idle")idleLoops=0;frameTimer.Interval=TimeSpan.FromMilliseconds(states[key].Interval);sprite.Source=frames[key][0];}
+        private void SwitchState(string key,bool fromAuto){activeState=key;activeFrame=0;idleLoops=0;frameTimer.Interval=TimeSpan.FromMilliseconds(states[key].Interval);sprite.Source=frames[key][0];}
         /// <summary>
         /// Every pose has exactly 9 frames, so one loop is 9 ticks. Idle plays two full loops
         /// before a random pose, which then plays once and returns to idle. With autoPlay off, the
