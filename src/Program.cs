@@ -35,9 +35,9 @@ namespace AxingDesktopCompanion {
             // which spans all monitors. A partly visible window stays where it is.
             bool offscreen=Left+Width<left||Left>right||Top+Height<top||Top>bottom;
             if(offscreen){MoveToDefaultPosition();}
-            // Turning Topmost off and then on again pushes the window back above other topmost
-            // windows.
-            Activate(); Topmost=false; Topmost=true;
+            // When always-on-top is on, turning Topmost off and then on again pushes the window
+            // back above other topmost windows.
+            Activate(); if(Topmost){Topmost=false; Topmost=true;}
         }
         /// <summary>
         /// This clamps to the work area's left and top rather than 0, so it also works when the
