@@ -139,8 +139,7 @@ namespace AxingDesktopCompanion {
                 activationListener.Start();
                 app.Run(window);
             }catch(Exception ex){
-                string details=ex.ToString();
-                try{File.WriteAllText(logPath,details);}catch{}
+                try{File.WriteAllText(logPath,ex.ToString());}catch{}
                 MessageBox.Show("阿星桌面伙伴启动失败。\n\n"+ex.Message+"\n\n详细信息已写入 launch-error.log。","启动失败",MessageBoxButton.OK,MessageBoxImage.Error);
             }finally{
                 // The flag is set before Set() so the woken listener sees it and exits instead of
